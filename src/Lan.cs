@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Makaretu.Dns;
+using Message = Makaretu.Dns.Message;
 
 namespace MolaArcade;
 
