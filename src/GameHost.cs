@@ -212,8 +212,9 @@ internal sealed class GameHost
 
             if (how == "copy")
             {
-                using var pngStream = new MemoryStream(png);
-                using var img = System.Drawing.Image.FromStream(pngStream);
+                // Mono panoyu istendikçe doldurur: resim ve akışı kapatılmaz, yoksa pano hata verir.
+                var pngStream = new MemoryStream(png);
+                var img = System.Drawing.Image.FromStream(pngStream);
                 var data = new DataObject();
                 data.SetImage(img);
                 data.SetData("PNG", false, new MemoryStream(png));

@@ -221,7 +221,9 @@ internal sealed class TrayApp : ApplicationContext
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("MolaArcade/" + Version);
             http.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true };
-            using var doc = JsonDocument.Parse(await http.GetStringAsync("https://downloads.example/win/latest.json"));
+            // MOLA_ARCADE_FEED, when set, points the check at another feed (e.g. one on 127.0.0.1).
+            using var doc = JsonDocument.Parse(await http.GetStringAsync(
+                Environment.GetEnvironmentVariable("MOLA_ARCADE_FEED") ?? "https://downloads.example/win/latest.json"));
 
             var root = doc.RootElement;
             var v = root.GetProperty("version").GetString() ?? "";
