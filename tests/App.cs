@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -78,18 +79,34 @@ internal sealed class App : IDisposable
         return desktop;
     }
 
+    // Mono's WindowsFormsSynchronizationContext posts to the thread that first made one, so every
+    // test body runs on that one STA thread.
+    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var body in work.GetConsumingEnumerable()) body();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
     public static void Run(Action body)
     {
         NewData();
         Exception? error = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        UiThread.Add(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try { body(); } catch (Exception e) { error = e; }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
