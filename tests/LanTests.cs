@@ -77,7 +77,9 @@ public class LanTests
            + " && ip link add va netns mola-a type veth peer name vb netns mola-b"
            + " && ip -n mola-a addr add 10.200.0.1/24 dev va && ip -n mola-b addr add 10.200.0.2/24 dev vb"
            + " && for n in mola-a mola-b; do ip -n $n link set lo up; done"
-           + " && ip -n mola-a link set va up && ip -n mola-b link set vb up");
+           + " && ip -n mola-a link set va up && ip -n mola-b link set vb up"
+           // The mDNS sockets bind the link-local addresses, which only work once no longer tentative.
+           + " && while ip -n mola-a -6 addr show tentative | grep -q . || ip -n mola-b -6 addr show tentative | grep -q .; do sleep 0.1; done");
         try
         {
             using var a = new Instance("mola-a", "host-a");
