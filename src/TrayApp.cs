@@ -50,7 +50,7 @@ internal sealed class TrayApp : ApplicationContext
         // Keep the tray icon in step with the Windows light/dark setting.
         SystemEvents.UserPreferenceChanged += (_, _) =>
         {
-            try { tray.Icon = TrayIcon(); popover.BeginInvoke(Theme.NotifySystemChanged); }
+            try { var old = tray.Icon; tray.Icon = TrayIcon(); old?.Dispose(); popover.BeginInvoke(Theme.NotifySystemChanged); }
             catch { }
         };
         // (Re)apply the palette whenever it changes.
@@ -182,8 +182,9 @@ internal sealed class TrayApp : ApplicationContext
     {
         var menu = new ContextMenuStrip();
         // The menu is rebuilt on every opening so the update entry, the version and the
-        // start-with-Windows check mark reflect current state.
-        menu.Opening += (_, _) =>
+        // start-with-Windows check mark reflect current state. An empty menu's opening comes
+        // cancelled, so it is let through once filled.
+        menu.Opening += (_, e) =>
         {
             menu.Items.Clear();
             // Version / check for updates.
@@ -199,6 +200,7 @@ internal sealed class TrayApp : ApplicationContext
             menu.Items.Add(Loc.T("Rekorları sıfırla", "Reset high scores"), null, (_, _) => game.ResetScores());
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(Loc.T("Çıkış", "Exit"), null, (_, _) => Quit());
+            e.Cancel = false;
         };
         return menu;
     }

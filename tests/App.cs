@@ -55,10 +55,13 @@ internal sealed class App : IDisposable
         Game.Web.CoreWebView2!.PostFromPage(JsonSerializer.Serialize(new { name, body }));
 
     // Opens the tray menu (rebuilt on each opening) and returns the item whose text starts so.
+    // As on Windows (not Mono), an empty menu's opening comes cancelled; the menu must still open.
     public ToolStripMenuItem Menu(string text)
     {
         var menu = Icon.ContextMenuStrip!;
-        typeof(ToolStripDropDown).GetMethod("OnOpening", Private)!.Invoke(menu, [new CancelEventArgs()]);
+        var opening = new CancelEventArgs(menu.Items.Count == 0);
+        typeof(ToolStripDropDown).GetMethod("OnOpening", Private)!.Invoke(menu, [opening]);
+        Assert.False(opening.Cancel);
         return menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text));
     }
 
