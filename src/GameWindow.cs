@@ -17,7 +17,8 @@ internal sealed class GameWindow : Form
         AutoScaleMode = AutoScaleMode.None;
 
         // Boyutlar ekranın DPI değerine göre ölçeklenir.
-        float scale = CreateGraphics().DpiX / 96f; // Mono'da DeviceDpi yok
+        using var g = CreateGraphics(); // Mono'da DeviceDpi yok
+        float scale = g.DpiX / 96f;
         MinimumSize = new Size((int)(GameHost.LogicalWidth * scale), (int)(560 * scale));
         Size = new Size((int)(560 * scale), (int)(780 * scale));   // ilk başlıkçubuklu boyut
 
