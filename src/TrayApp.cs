@@ -188,7 +188,7 @@ internal sealed class TrayApp : ApplicationContext
         {
             menu.Items.Clear();
             // Version / check for updates.
-            menu.Items.Add(new ToolStripMenuItem($"{"Mola Arcade"} v{Version}") { Enabled = false });
+            menu.Items.Add(new ToolStripMenuItem($"Mola Arcade v{Version}") { Enabled = false });
             if (updateVersion != null)
                 menu.Items.Add(Loc.T("Yeni sürüm v" + updateVersion + " indir…", "Download version " + updateVersion + "…"), null, (_, _) => OpenUpdate());
             else
