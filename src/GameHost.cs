@@ -83,9 +83,8 @@ internal sealed class GameHost
 
         // Kayıtlı skorlar sayfa oluşmadan önce yüklenir: ilk karede gerçek
         // skorlar görünür.
-        var best = await core.AddScriptToExecuteOnDocumentCreatedAsync(
+        bestScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(
             "window.__best = " + Store.LoadBest() + ";");
-        bestScriptId = best;
 
         // Oyun dosyaları exe'nin yanındaki web\ klasöründen okunur; bu klasör
         // sanal sitenin kökü olarak bağlanır.
