@@ -15,7 +15,7 @@ sealed class Lan : IDisposable
     public const string ServiceType = "_molaarcade._tcp";
 
     // Yayınlanan ad: makine adı + süreç numarasından türetilir.
-    public readonly string MyName = Environment.MachineName + " #" + (Environment.ProcessId % 100).ToString();
+    public readonly string MyName = Environment.MachineName + " #" + Environment.ProcessId % 100;
     public Action<JsonObject>? Emit;   // JS'e giden olaylar
 
     readonly object gate = new();
@@ -146,10 +146,10 @@ sealed class Lan : IDisposable
         if (p.Port == 0) return null;
         var all = p.Addresses.ToList();
         if (p.Host is not null && hosts.TryGetValue(p.Host, out var lst)) all.AddRange(lst);
-        var v4 = all.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork);
-        v4 ??= all.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetworkV6 && !x.IsIPv6LinkLocal)
-               ?? all.FirstOrDefault();
-        return v4 is null ? null : new IPEndPoint(v4, p.Port);
+        var address = all.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork);
+        address ??= all.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetworkV6 && !x.IsIPv6LinkLocal)
+                    ?? all.FirstOrDefault();
+        return address is null ? null : new IPEndPoint(address, p.Port);
     }
 
     // ------------------------------------------------------------------ keşif
@@ -173,9 +173,9 @@ sealed class Lan : IDisposable
     {
         var inst = e.ServiceInstanceName;
         if (!inst.ToString().EndsWith("_molaarcade._tcp.local", StringComparison.OrdinalIgnoreCase)) return;
-        string inst1 = Instance(inst);
-        if (inst1 == MyName) return;
-        var p = peers.GetOrAdd(inst1, _ => new Peer());
+        string peerName = Instance(inst);
+        if (peerName == MyName) return;
+        var p = peers.GetOrAdd(peerName, _ => new Peer());
         Absorb(e.Message, p, inst);
         PublishPeers();
     }
@@ -234,7 +234,7 @@ sealed class Lan : IDisposable
                 if (n <= 0) break;
                 for (int i = 0; i < n; i++)
                 {
-                    if (buf[i] == 10)
+                    if (buf[i] == '\n')
                     {
                         string text = Encoding.UTF8.GetString(line.GetBuffer(), 0, (int)line.Length);
                         line.SetLength(0);
