@@ -59,8 +59,12 @@ public class LanTests
             var clock = Stopwatch.StartNew();
             while (true)
             {
-                lock (events) if (done()) return;
-                Assert.True(clock.Elapsed.TotalSeconds < 30, "timed out; events: " + string.Join(" ", events));
+                lock (events)
+                {
+                    if (done()) return;
+                    // The message reads the events, so it is built under the lock too.
+                    Assert.True(clock.Elapsed.TotalSeconds < 30, "timed out; events: " + string.Join(" ", events));
+                }
                 Thread.Sleep(50);
             }
         }
