@@ -62,8 +62,8 @@ public class LanTests
                 lock (events)
                 {
                     if (done()) return;
-                    // The message reads the events, so it is built under the lock too.
-                    Assert.True(clock.Elapsed.TotalSeconds < 30, "timed out; events: " + string.Join(" ", events));
+                    // The message is built only on timeout, under the lock, as it reads the events.
+                    if (clock.Elapsed.TotalSeconds >= 30) Assert.Fail("timed out; events: " + string.Join(" ", events));
                 }
                 Thread.Sleep(50);
             }
